@@ -1,0 +1,3 @@
+mergeInto(LibraryManager.library, {
+  Hello: function () { console.log("Hello from a .jslib plugin"); }
+});

@@ -1,0 +1,1 @@
+// Stand-in: an engine JavaScript library linked into every build.

@@ -1,0 +1,1 @@
+// Stand-in: an engine pre-js file linked into every build.
