@@ -541,9 +541,9 @@ namespace WebGLPlayerBuildProgram
             // the WithEmitSymbolMap condition in the linker settings; the two conditions must stay
             // in step.
             string symbolsMapFile = !PlayerBuildConfig.Development && WebGlConfig.debugSymbolMode == WebGLDebugSymbolMode.Full ? m_BuildOutputFiles["symbols.json"].FileName : "";
-            // Registers the background image under its own extension key in m_BuildOutputFiles as
-            // a side effect; the image file itself is not copied here.
-            string backgroundImageFileName = !string.IsNullOrEmpty(WebGlConfig.backgroundImage) ? GetOutputFilePath(WebGlConfig.backgroundImage).FileName : "";
+            // Sets the background image up under Build/, named and compressed like the other build
+            // files, and registers it under its own extension key in m_BuildOutputFiles.
+            string backgroundImageFileName = !string.IsNullOrEmpty(WebGlConfig.backgroundImage) ? SetupPostProcessBuildFile(WebGlConfig.backgroundImage).FileName : "";
             string arguments = "";
             arguments += PreprocessorArgument("COMPANY_NAME", PlayerBuildConfig.CompanyName);
             arguments += PreprocessorArgument("PRODUCT_NAME", PlayerBuildConfig.ProductName);
