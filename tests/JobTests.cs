@@ -104,7 +104,9 @@ public class JobTests
     [Fact]
     public void BackgroundImageIsWrittenUnderItsHashedNameCompressed()
     {
-        var image = Path.Combine(Build.Example, "Template/thumbnail.png");
+        // A copy, since the gzip step writes its intermediate file beside the image.
+        var image = Path.Combine(Build.TempFolder(), "background.png");
+        File.Copy(Path.Combine(Build.Example, "Template/thumbnail.png"), image);
         var folder = Build.Run(("backgroundImage", image), ("nameFilesAsHashes", true));
 
         var name = $"{Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(image)))}.png.gz";
