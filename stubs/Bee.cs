@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
 using NiceIO;
 
@@ -67,7 +66,6 @@ namespace Bee.Core
                     Directory.CreateDirectory(target.Parent.ToString());
                     File.Delete(target.ToString());
                 }
-                Console.WriteLine($"[{done.Count}/{m_Actions.Count}] {action.Name} {string.Join(" ", action.Targets.Select(t => t.ToString()))}");
                 action.Run(new CSharpActionContext { Inputs = action.Inputs, Targets = action.Targets });
             }
             try

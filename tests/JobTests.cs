@@ -130,7 +130,7 @@ public class JobTests
         var folder = Build.Run(("compressionFormat", Disabled), ("CompanyName", "Fish & \"Chips\" Café"), ("templateCustomKeys", customKeys));
 
         var loader = Build.Text(folder, "Game/Build/Game.loader.js");
-        foreach (var line in new[] { "\n// Fish & \"Chips\" Café Example Game 1.0 for 2019.4.0f1\n", "\nloader: \"Game.loader.js\",\n", "\ndata: \"Game.data\",\n",
+        foreach (var line in new[] { "\n// Fish & \"Chips\" Café Example Game 1.0 for 1.2.3\n", "\nloader: \"Game.loader.js\",\n", "\ndata: \"Game.data\",\n",
             "\nframework: \"Game.framework.js\",\n", "\ncode: \"Game.wasm\",\n", "\nmemory: \"\",\n", "\nwidth: 960, height: 600, totalMemory: 268435456,\n" })
             Assert.Contains(line, loader);
         var page = Build.Text(folder, "Game/index.html");
