@@ -3,7 +3,6 @@
 // and settings, with the compiler command line the settings stand for at the top of the JavaScript output.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Bee.Core;
 using Bee.Toolchain.Emscripten;
