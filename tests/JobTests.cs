@@ -102,16 +102,24 @@ public class JobTests
     }
 
     [Fact]
-    public void BackgroundImageIsWrittenUnderItsHashedNameCompressed()
+    public void BuildFilesAndBackgroundImageAreWrittenUnderTheHashOfTheirContentCompressed()
     {
         // A copy, since the gzip step writes its intermediate file beside the image.
         var image = Path.Combine(Build.TempFolder(), "background.png");
         File.Copy(Path.Combine(Build.Example, "Template/thumbnail.png"), image);
-        var folder = Build.Run(("backgroundImage", image), ("nameFilesAsHashes", true));
+        var folder = Build.Run(("backgroundImage", image), ("nameFilesAsHashes", true), ("useWasm", false));
 
         var name = $"{Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(image)))}.png.gz";
-        Assert.Contains($"background: \"{name}\"", Build.Text(folder, "Game/Build/Game.loader.js"));
+        var loader = Build.Text(folder, "Game/Build/Game.loader.js");
+        Assert.Contains($"background: \"{name}\"", loader);
         Assert.Equal(File.ReadAllBytes(image), Build.Gunzip(Path.Combine(folder, "Game/Build", name)));
+
+        // The framework and the asm.js code are made by the build, and each gets the name of what it holds.
+        foreach (var key in new[] { "framework", "code" })
+        {
+            var built = loader.Split('\n').Single(line => line.StartsWith($"{key}: ")).Split('"')[1];
+            Assert.Equal($"{Convert.ToHexStringLower(MD5.HashData(Build.Gunzip(Path.Combine(folder, "Game/Build", built))))}.js.gz", built);
+        }
     }
 
     [Fact]

@@ -411,11 +411,12 @@ namespace WebGLPlayerBuildProgram
             NPath outputPath = $"{PlayerBuildFilesBasePath}.{extension}";
             if (WebGlConfig.nameFilesAsHashes)
             {
+                // The actions set up so far are run first, so the hash is taken from the content
+                // that the build gives the input, not from whatever was there at setup.
+                Backend.Current.Run();
                 // A missing input hashes as zero bytes, so the name is still computed when the
                 // file does not exist yet.
                 byte[] data = path.Exists() ? path.ReadAllBytes() : Array.Empty<byte>();
-                // The hash is taken when the build graph is set up, from the input file as it
-                // exists at that moment, not from the output of the action that later produces it.
                 string hash = string.Join(string.Empty, Array.ConvertAll(m_Hash.ComputeHash(data), b => b.ToString("x2")));
                 // The hashed name uses the plain extension, so "x.asm.js" becomes "<hash>.js"
                 // while its key stays "asm.js".
