@@ -27,7 +27,7 @@ namespace WebGLPlayerBuildProgram
         protected override string ArtifactsSubFolderName => "WebGL";
 
         WebGLPlayerBuildConfig WebGlConfig { get; }
-        EmscriptenSdk m_EscriptenSDK;
+        EmscriptenSdk m_EmscriptenSDK;
 
         System.Security.Cryptography.HashAlgorithm m_Hash = System.Security.Cryptography.MD5.Create();
         Dictionary<string, string> m_DataFiles = new Dictionary<string, string>();
@@ -39,25 +39,25 @@ namespace WebGLPlayerBuildProgram
 
             WebGlConfig = m_Context.InputData.Get<WebGLPlayerBuildConfig>();
 
-            NPath escriptenPlatformPath = HostPlatform.Pick<string>("Linux", "Mac", "Win");
-            NPath escriptenPath = $"{WebGLBuildToolsDir}/Emscripten_FastComp_{escriptenPlatformPath}";
-            NPath escriptenDependenciesPath = $"{WebGLBuildToolsDir}/Emscripten_{escriptenPlatformPath}";
+            NPath emscriptenPlatformPath = HostPlatform.Pick<string>("Linux", "Mac", "Win");
+            NPath emscriptenPath = $"{WebGLBuildToolsDir}/Emscripten_FastComp_{emscriptenPlatformPath}";
+            NPath emscriptenDependenciesPath = $"{WebGLBuildToolsDir}/Emscripten_{emscriptenPlatformPath}";
 
             var pythonExecutable = HostPlatform.Pick(
                 File.Exists("/usr/bin/python2") ? "/usr/bin/python2" : "/usr/bin/python" ,
                 "/usr/bin/python",
-                $"{escriptenDependenciesPath}/python/2.7.5.3_64bit/python.exe"
+                $"{emscriptenDependenciesPath}/python/2.7.5.3_64bit/python.exe"
             );
 
-            m_EscriptenSDK = new EmscriptenSdk(
+            m_EmscriptenSDK = new EmscriptenSdk(
                 $"{WebGLBuildToolsDir}/Emscripten"                                                  /* The path to the toolchain */,
-                escriptenPath                                                                       /* The path to the emscripten toolchain (everything stored in emscripten sub-directory on a PlayerInstaller) */,
+                emscriptenPath                                                                      /* The path to the emscripten toolchain (everything stored in emscripten sub-directory on a PlayerInstaller) */,
                 pythonExecutable                                                                    /* The path to the Python executable (File.Exists() is used to detect whether or not the caller can/should use this) */,
                 NodeExe                                                                             /* The path to the NodeJS executable used to run the emscripten toolchain */,
                 WebGlConfig.useWasm ? EmscriptenArchitecture.Wasm : EmscriptenArchitecture.AsmJs              /* Whether or not to target webassembly */,
                 new Version()                                                                       /* Version of NodeJS to use (unused) */,
                 false                                                                               /* Whether to enable BTS backend (manual linker invocations) */,
-                $"{escriptenPath}/cache"                                                            /* The folder for the emscripten cache */,
+                $"{emscriptenPath}/cache"                                                           /* The folder for the emscripten cache */,
                 $"{m_Artifacts}/{"emscripten-config.py"}"                                           /* The location of the .emscripten config data file */
             );
         }
@@ -71,7 +71,7 @@ namespace WebGLPlayerBuildProgram
         protected override NPath BaseLibDir => $"{PlatformBuildTargetDir}/Variations/development/";
         protected override NPath GeneratedCodeLibraryExtension => ".bc";
 
-        protected override PlatformBuildLogic MakePlatformBuildLogic(Unity.IL2CPP.Api.EnvironmentData data) => new WebGLBuildLogic(data, m_EscriptenSDK);
+        protected override PlatformBuildLogic MakePlatformBuildLogic(Unity.IL2CPP.Api.EnvironmentData data) => new WebGLBuildLogic(data, m_EmscriptenSDK);
         protected override NativeProgramFormat Il2CppNativeProgramFormatFor(ToolChain toolchain) => toolchain.StaticLibraryFormat;
 
         protected override string Il2CppPlatformName => "WebGL";
@@ -223,7 +223,7 @@ namespace WebGLPlayerBuildProgram
                 );
             }
 
-            var toolchain = new EmscriptenToolchain(m_EscriptenSDK);
+            var toolchain = new EmscriptenToolchain(m_EmscriptenSDK);
 
             var playerDeployed = playerExecutable.SetupSpecificConfiguration(
                 new NativeProgramConfiguration(CodeGen.Release, toolchain, lump: true),
