@@ -259,7 +259,7 @@ namespace WebGLPlayerBuildProgram
 
         private string PreprocessorArgument(string variable, string value)
         {
-            const string dq = "\\";
+            const string backslash = "\\";
 
             var sb = new System.Text.StringBuilder();
 
@@ -268,7 +268,7 @@ namespace WebGLPlayerBuildProgram
                 // Every character outside this allowed set is escaped, so quotes, backslashes and
                 // shell metacharacters cannot end the quoted argument. For example "A&b" becomes
                 // A\x26b, and 'é' (code 233) becomes \xe9.
-                bool matchesBsBasedRegex =
+                bool isAllowedUnescaped =
                     (c >= '0' && c <= '9') ||
                     (c >= 'A' && c <= 'Z') ||
                     (c >= 'a' && c <= 'z') ||
@@ -276,10 +276,10 @@ namespace WebGLPlayerBuildProgram
                     c == '.' ||
                     c == '/';
 
-                if (matchesBsBasedRegex)
+                if (isAllowedUnescaped)
                     sb.Append(c);
                 else
-                    sb.Append(dq + (c < 256 ? "x" : "u") + ((int)c).ToString(c < 256 ? "x2" : "x4"));
+                    sb.Append(backslash + (c < 256 ? "x" : "u") + ((int)c).ToString(c < 256 ? "x2" : "x4"));
             }
 
             // Produces  "name='escaped'", with a leading space so that several arguments can
