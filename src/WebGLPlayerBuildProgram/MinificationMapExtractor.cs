@@ -17,7 +17,7 @@ namespace WebGLPlayerBuildProgram
                 {
                     // Each line must contain a colon; a line without one fails on the index below.
                     // Text after a second colon is dropped.
-                    string[] minMapping = line.Split(new[] { ':' });
+                    string[] minMapping = line.Split(':');
                     // A repeated key keeps the value from its last line.
                     result[minMapping[0]] = minMapping[1];
                 }
@@ -29,7 +29,7 @@ namespace WebGLPlayerBuildProgram
             var minMap = ReadMinificationMap(context.Inputs[0]).ToList();
             // Entries are ordered by value with culture-aware comparison, giving a stable output
             // for the same map.
-            minMap.Sort((KeyValuePair<string, string> a, KeyValuePair<string, string> b) => string.Compare(a.Value, b.Value));
+            minMap.Sort((a, b) => string.Compare(a.Value, b.Value));
 
             using (var output = new StreamWriter(context.Targets[0].ToString()))
             {

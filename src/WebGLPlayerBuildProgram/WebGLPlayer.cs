@@ -39,7 +39,7 @@ namespace WebGLPlayerBuildProgram
 
             WebGlConfig = m_Context.InputData.Get<WebGLPlayerBuildConfig>();
 
-            NPath emscriptenPlatformPath = HostPlatform.Pick<string>("Linux", "Mac", "Win");
+            NPath emscriptenPlatformPath = HostPlatform.Pick("Linux", "Mac", "Win");
             NPath emscriptenPath = $"{WebGLBuildToolsDir}/Emscripten_FastComp_{emscriptenPlatformPath}";
             NPath emscriptenDependenciesPath = $"{WebGLBuildToolsDir}/Emscripten_{emscriptenPlatformPath}";
 
@@ -58,7 +58,7 @@ namespace WebGLPlayerBuildProgram
                 new Version()                                                                       /* Version of NodeJS to use (unused) */,
                 false                                                                               /* Whether to enable BTS backend (manual linker invocations) */,
                 $"{emscriptenPath}/cache"                                                           /* The folder for the emscripten cache */,
-                $"{m_Artifacts}/{"emscripten-config.py"}"                                           /* The location of the .emscripten config data file */
+                $"{m_Artifacts}/emscripten-config.py"                                               /* The location of the .emscripten config data file */
             );
         }
 
@@ -71,7 +71,7 @@ namespace WebGLPlayerBuildProgram
         protected override NPath BaseLibDir => $"{PlatformBuildTargetDir}/Variations/development/";
         protected override NPath GeneratedCodeLibraryExtension => ".bc";
 
-        protected override PlatformBuildLogic MakePlatformBuildLogic(Unity.IL2CPP.Api.EnvironmentData data) => new WebGLBuildLogic(data, m_EmscriptenSDK);
+        protected override PlatformBuildLogic MakePlatformBuildLogic(EnvironmentData data) => new WebGLBuildLogic(data, m_EmscriptenSDK);
         protected override NativeProgramFormat Il2CppNativeProgramFormatFor(ToolChain toolchain) => toolchain.StaticLibraryFormat;
 
         protected override string Il2CppPlatformName => "WebGL";
@@ -324,13 +324,13 @@ namespace WebGLPlayerBuildProgram
 
             m_DataFiles[$"{PlayerBuildConfig.StagingArea}/Data/Resources/unity_builtin_extra"] = "Data/Resources/unity_builtin_extra";
 
-            var dataTmp = new DataAssembler().Setup($"{m_Artifacts}/{"webgl.data"}", m_DataFiles);
+            var dataTmp = new DataAssembler().Setup($"{m_Artifacts}/webgl.data", m_DataFiles);
             yield return SetupPostProcessBuildFile(dataTmp);
         }
 
         NPath SetupCompressAndMarkBrotli(NPath input, NPath output)
         {
-            NPath brotli = $"{WebGLBuildToolsDir}/Brotli/{HostPlatform.Pick("linux_x86_64", "macos", "win_x86_64")}/brotli{Bee.Tools.HostPlatform.Exe}";
+            NPath brotli = $"{WebGLBuildToolsDir}/Brotli/{HostPlatform.Pick("linux_x86_64", "macos", "win_x86_64")}/brotli{HostPlatform.Exe}";
             Backend.Current.AddAction(
                 "Brotli",
                 new[] { output },
@@ -348,7 +348,7 @@ namespace WebGLPlayerBuildProgram
 
         NPath SetupCompressAndMarkGzip(NPath input, NPath output)
         {
-            var archiver = new NPath($"{EditorConfig.EditorContentsPath}/Tools/{Bee.Tools.HostPlatform.Pick<string>("7za", "7za", "7z.exe")}");
+            var archiver = new NPath($"{EditorConfig.EditorContentsPath}/Tools/{HostPlatform.Pick("7za", "7za", "7z.exe")}");
 
             // The archiver writes to an intermediate ".unmarked" file, and GzipMarker then
             // produces the real output from it.
@@ -442,14 +442,14 @@ namespace WebGLPlayerBuildProgram
 
         private NPath SetupSymbolStripping(NPath symbolsPath)
         {
-            NPath minificationMapPath = MinificationMapExtractor.Setup(symbolsPath, $"{symbolsPath}.{"minificationMap"}");
+            NPath minificationMapPath = MinificationMapExtractor.Setup(symbolsPath, $"{symbolsPath}.minificationMap");
             // FileNameWithoutExtension removes only the last extension, so "build.js.symbols"
             // turns into "build.js.symbols.json".
-            NPath outputPath = $"{symbolsPath.Parent}/{symbolsPath.FileNameWithoutExtension}.{"symbols.json"}";
+            NPath outputPath = $"{symbolsPath.Parent}/{symbolsPath.FileNameWithoutExtension}.symbols.json";
 
             NPath demangler = $"{WebGLBuildToolsDir}/Demangle.js";
 
-            string copyCommand = Bee.Tools.HostPlatform.IsWindows ? "copy" : "cp";
+            string copyCommand = HostPlatform.IsWindows ? "copy" : "cp";
             Backend.Current.AddAction(
                 actionName: "Demangle",
                 targetFiles: new[] { outputPath },
