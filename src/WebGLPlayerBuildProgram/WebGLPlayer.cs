@@ -165,7 +165,7 @@ namespace WebGLPlayerBuildProgram
 
             playerExecutable.DynamicLinkerSettingsForEmscripten().Add(linker => linker
                 .WithMemoryInitFile(!WebGlConfig.useWasm)
-                .WithOptLevel(!(PlayerBuildConfig.Development || !WebGlConfig.optimizeForSize) ? "s" : "3")
+                .WithOptLevel(!PlayerBuildConfig.Development && WebGlConfig.optimizeForSize ? "s" : "3")
                 .WithDebugLevel(PlayerBuildConfig.Development ? "2" : "0")
                 .WithOutputEol(EmscriptenLineEndingsMode.LF)
                 .WithNoExitRuntime(true)
@@ -564,7 +564,7 @@ namespace WebGLPlayerBuildProgram
             arguments += PreprocessorArgument("USE_WEBGL_1_0", WebGlConfig.useWebGL10);
             arguments += PreprocessorArgument("USE_WEBGL_2_0", WebGlConfig.useWebGL20);
             arguments += PreprocessorArgument("USE_DATA_CACHING", WebGlConfig.dataCaching);
-            arguments += PreprocessorArgument("DECOMPRESSION_FALLBACK", !(!PlayerBuildConfig.Development && WebGlConfig.decompressionFallback) ? "" : $"{WebGlConfig.compressionFormat}");
+            arguments += PreprocessorArgument("DECOMPRESSION_FALLBACK", !PlayerBuildConfig.Development && WebGlConfig.decompressionFallback ? $"{WebGlConfig.compressionFormat}" : "");
             arguments += PreprocessorArgument("TOTAL_MEMORY", WebGlConfig.totalMemory);
             arguments += PreprocessorArgument("DEVELOPMENT_PLAYER", PlayerBuildConfig.Development);
             arguments += PreprocessorArgument("UNITY_VERSION", EditorConfig.UnityVersion);
